@@ -35,11 +35,11 @@ namespace MiraRio
         /// </summary>
         public String CertificateNumber = String.Empty;
         /// <summary>
-        /// Passed unchanged to SignXmlDocument1.
+        /// Passed unchanged to the XML signer.
         /// </summary>
         public String URI = String.Empty;
         /// <summary>
-        /// Passed to SignXmlDocument1 and to SignData. It defaults to true, although the handle
+        /// Passed to the XML signer and to SignData. It defaults to true, although the handle
         /// getter returns false for an unknown handle.
         /// </summary>
         public Boolean SHA256 = true;
@@ -52,7 +52,7 @@ namespace MiraRio
         /// </summary>
         public Boolean XmlDocumentOuterXml = false;
         /// <summary>
-        /// Passed unchanged to SignXmlDocument1.
+        /// Passed unchanged to the XML signer.
         /// </summary>
         public Boolean GerarX509Data = false;
         /// <summary>
@@ -62,7 +62,7 @@ namespace MiraRio
         public Boolean RemoverXmlDeclaration = false;
         public Boolean XmlToSignInBase64 = false;
         /// <summary>
-        /// Passed unchanged to SignXmlDocument1.
+        /// Passed unchanged to the XML signer.
         /// </summary>
         public String TargetTagName = String.Empty;
         /// <summary>
@@ -84,7 +84,7 @@ namespace MiraRio
         /// </summary>
         public String SignXmlMessage = String.Empty;
         /// <summary>
-        /// Filled by SignXmlDocument1 through ref. SignXml does not reset it before the call, so it
+        /// Filled by the XML signer through ref. SignXml does not reset it before the call, so it
         /// keeps its previous value unless the helper assigns it.
         /// </summary>
         public String XmlSignature = String.Empty;
@@ -118,8 +118,9 @@ namespace MiraRio
         }
 
         /// <summary>
-        /// Returns true only when the certificate is found and SignXmlDocument1 succeeds. XmlSigned
-        /// is set only on that path and stays empty on every failure.
+        /// Returns true only when the certificate is found and the XML signer succeeds: SignXmlDocument
+        /// with the token fields when A3 is set, else SignXmlDocument1. XmlSigned is set only on that
+        /// path and stays empty on every failure.
         /// </summary>
         public Boolean SignXml()
         {
@@ -154,7 +155,12 @@ namespace MiraRio
                     // The helper receives the loaded document itself, and that same document is
                     // serialized afterwards, so XmlSigned reflects whatever the helper changed in
                     // it. On false, the message is whatever the helper left in SignXmlMessage.
-                    if (!ClassMMXMLUtil.SignXmlDocument1(lXmlToSign, lCertificadoDigital, ref SignXmlMessage, ref XmlSignature, URI, GerarX509Data, TargetTagName, SHA256))
+                    if (A3)
+                    {
+                        if (!ClassMMXMLUtil.SignXmlDocument(lXmlToSign, lCertificadoDigital, ref SignXmlMessage, ref XmlSignature, SHA256, URI, A3, PassWord, ProviderName, GerarX509Data, TargetTagName))
+                            return false;
+                    }
+                    else if (!ClassMMXMLUtil.SignXmlDocument1(lXmlToSign, lCertificadoDigital, ref SignXmlMessage, ref XmlSignature, URI, GerarX509Data, TargetTagName, SHA256))
                         return false;
 
 
