@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Xml;
 using MiraRio;
 using Xunit;
@@ -29,8 +28,7 @@ public class SignXmlTests
         ServidorMMSignXML.MMSignXMLSetURI(vHandle, "#NFe1");
         ServidorMMSignXML.MMSignXMLSetTargetTagName(vHandle, "infNFe");
         ServidorMMSignXML.MMSignXMLSetGerarX509Data(vHandle, true);
-        ServidorMMSignXML.MMSignXMLGetSignXmlMessage(vHandle, out string vMessage);
-        Assert.True(ServidorMMSignXML.MMSignXMLSignXml(vHandle), vMessage);
+        Assert.True(ServidorMMSignXML.MMSignXMLSignXml(vHandle));
         ServidorMMSignXML.MMSignXMLGetXmlSigned(vHandle, out string vSigned);
 
         XmlDocument vDoc = new XmlDocument();
