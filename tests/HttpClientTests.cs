@@ -100,6 +100,19 @@ public class HttpClientTests : IClassFixture<StubServer>
     }
 
     [Fact]
+    public void HandlesMadeAndFreedOnSeveralThreadsKeepTheirOwnObject()
+    {
+        System.Threading.Tasks.Parallel.For(0, 50000, vIndex =>
+        {
+            int vHandle = ServidorMMHttpClient.MMHttpClientNew();
+            ServidorMMHttpClient.MMHttpClientSetPostContentString(vHandle, vIndex.ToString());
+            ServidorMMHttpClient.MMHttpClientGetPostContentString(vHandle, out string vContent);
+            ServidorMMHttpClient.MMHttpClientFree(vHandle);
+            Assert.Equal(vIndex.ToString(), vContent);
+        });
+    }
+
+    [Fact]
     public void PostStringSendsUtf8XmlAndSoapActionOnlyWhenSet()
     {
         int vHandle = ServidorMMHttpClient.MMHttpClientNew();

@@ -105,6 +105,19 @@ public class SignXmlTests
         Assert.False(ServidorMMSignXML.MMSignXMLSignXml(vHandle));
     }
 
+    [Fact]
+    public void HandlesMadeAndFreedOnSeveralThreadsKeepTheirOwnObject()
+    {
+        System.Threading.Tasks.Parallel.For(0, 1000000, vIndex =>
+        {
+            int vHandle = ServidorMMSignXML.MMSignXMLNew();
+            ServidorMMSignXML.MMSignXMLSetXmlToSign(vHandle, vIndex.ToString());
+            ServidorMMSignXML.MMSignXMLGetXmlToSign(vHandle, out string vXml);
+            ServidorMMSignXML.MMSignXMLFree(vHandle);
+            Assert.Equal(vIndex.ToString(), vXml);
+        });
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

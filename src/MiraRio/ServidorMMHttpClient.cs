@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -17,7 +18,7 @@ namespace MiraRio
     public static class ServidorMMHttpClient
     {
         // dictionary of objects
-        private static Dictionary<Int32, MMHttpClient> MMHttpClientDic = new Dictionary<Int32, MMHttpClient>();
+        private static ConcurrentDictionary<Int32, MMHttpClient> MMHttpClientDic = new ConcurrentDictionary<Int32, MMHttpClient>();
         /// <summary>
         /// Last handle issued. It starts at 0 and is incremented before use, so the first handle is
         /// 1 and 0 never names a live object. Freed handles are never handed out again.
@@ -36,22 +37,24 @@ namespace MiraRio
         /// </summary>
         public static Int32 MMHttpClientNew()
         {
+            Int32 lHandle;
             System.Threading.Monitor.Enter(Sync);
             handleCounter++;
-            MMHttpClientDic.Add(handleCounter, new MMHttpClient());
+            lHandle = handleCounter;
+            MMHttpClientDic.TryAdd(lHandle, new MMHttpClient());
             System.Threading.Monitor.Exit(Sync);
-            return handleCounter;
+            return lHandle;
         }
 
         /// <summary>
-        /// Removing a handle that is not in the table is a no-op, because Dictionary.Remove just
+        /// Removing a handle that is not in the table is a no-op, because TryRemove just
         /// returns false. After this call, every accessor given the same handle takes its not-found
         /// branch.
         /// </summary>
         public static void MMHttpClientFree(Int32 aHandle)
         {
             System.Threading.Monitor.Enter(Sync);
-            MMHttpClientDic.Remove(aHandle);
+            MMHttpClientDic.TryRemove(aHandle, out _);
             System.Threading.Monitor.Exit(Sync);
         }
 

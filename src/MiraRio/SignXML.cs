@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Xml;
 using System.Security.Cryptography.Xml;
@@ -329,24 +330,26 @@ namespace MiraRio
     public static class ServidorMMSignXML
     {
         // dictionary of objects
-        private static Dictionary<Int32, MMSignXML> MMSignXMLDic = new Dictionary<Int32, MMSignXML>();
+        private static ConcurrentDictionary<Int32, MMSignXML> MMSignXMLDic = new ConcurrentDictionary<Int32, MMSignXML>();
         private static Int32 handleCounter = 0;
 
         private static Object Sync = new Object();
 
         public static Int32 MMSignXMLNew()
         {
+            Int32 lHandle;
             System.Threading.Monitor.Enter(Sync);
             handleCounter++;
-            MMSignXMLDic.Add(handleCounter, new MMSignXML());
+            lHandle = handleCounter;
+            MMSignXMLDic.TryAdd(lHandle, new MMSignXML());
             System.Threading.Monitor.Exit(Sync);
-            return handleCounter;
+            return lHandle;
         }
 
         public static void MMSignXMLFree(Int32 aHandle)
         {
             System.Threading.Monitor.Enter(Sync);
-            MMSignXMLDic.Remove(aHandle);
+            MMSignXMLDic.TryRemove(aHandle, out _);
             System.Threading.Monitor.Exit(Sync);
         }
 
