@@ -258,13 +258,13 @@ public static class ClassMMXMLUtil
             // Reference comparison: signing the root appends Signature as the root's last child;
             // signing an inner tag appends it after that tag under its parent, e.g. target infNFe
             // under NFe gives NFe containing infNFe then Signature.
-            if ((object)vXmlDocElement == (object)aXmlDoc.DocumentElement)
+            if (vXmlDocElement == aXmlDoc.DocumentElement)
             {
-                XmlNode vNode = aXmlDoc.DocumentElement.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
+                aXmlDoc.DocumentElement.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
             }
             else
             {
-                XmlNode vNode = vXmlDocElement.ParentNode.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
+                vXmlDocElement.ParentNode.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
             }
             //
             return true;
@@ -405,13 +405,13 @@ public static class ClassMMXMLUtil
             aXmlSignature = vXmlDigSig.OuterXml;
 
             //
-            if ((object)vXmlDocElement == (object)aXmlDoc.DocumentElement)
+            if (vXmlDocElement == aXmlDoc.DocumentElement)
             {
-                XmlNode vNode = aXmlDoc.DocumentElement.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
+                aXmlDoc.DocumentElement.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
             }
             else
             {
-                XmlNode vNode = vXmlDocElement.ParentNode.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
+                vXmlDocElement.ParentNode.AppendChild(aXmlDoc.ImportNode(vXmlDigSig, true));
             }
             //
             return true;
