@@ -299,7 +299,7 @@ namespace MiraRio
             else
             {
                 lObj.GetString();
-                return lObj.ResponseSuccess; ;
+                return lObj.ResponseSuccess;
             }
         }
 
@@ -315,7 +315,7 @@ namespace MiraRio
             else
             {
                 lObj.PostString();
-                return lObj.ResponseSuccess; ;
+                return lObj.ResponseSuccess;
             }
         }
         /// <summary>
@@ -330,7 +330,7 @@ namespace MiraRio
             else
             {
                 lObj.PostSOAP();
-                return lObj.ResponseSuccess; ;
+                return lObj.ResponseSuccess;
             }
         }
 

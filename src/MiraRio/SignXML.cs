@@ -426,7 +426,7 @@ namespace MiraRio
         {
             MMSignXML lObj;
             if (MMSignXMLDic.TryGetValue(aHandle, out lObj))
-                lObj.SHA256 = aValue; ;
+                lObj.SHA256 = aValue;
         }
 
         public static Boolean MMSignXMLGetA3(Int32 aHandle)
@@ -443,7 +443,7 @@ namespace MiraRio
         {
             MMSignXML lObj;
             if (MMSignXMLDic.TryGetValue(aHandle, out lObj))
-                lObj.A3 = aValue; ;
+                lObj.A3 = aValue;
         }
 
 
@@ -511,7 +511,7 @@ namespace MiraRio
         {
             MMSignXML lObj;
             if (MMSignXMLDic.TryGetValue(aHandle, out lObj))
-                lObj.XmlDocumentOuterXml = aValue; ;
+                lObj.XmlDocumentOuterXml = aValue;
         }
 
         public static Boolean MMSignXMLGetGerarX509Data(Int32 aHandle)
@@ -528,7 +528,7 @@ namespace MiraRio
         {
             MMSignXML lObj;
             if (MMSignXMLDic.TryGetValue(aHandle, out lObj))
-                lObj.GerarX509Data = aValue; ;
+                lObj.GerarX509Data = aValue;
         }
 
         public static Boolean MMSignXMLGetRemoverXmlDeclaration(Int32 aHandle)
@@ -545,7 +545,7 @@ namespace MiraRio
         {
             MMSignXML lObj;
             if (MMSignXMLDic.TryGetValue(aHandle, out lObj))
-                lObj.RemoverXmlDeclaration = aValue; ;
+                lObj.RemoverXmlDeclaration = aValue;
         }
 
         public static Boolean MMSignXMLGetXmlToSignInBase64(Int32 aHandle)
@@ -562,7 +562,7 @@ namespace MiraRio
         {
             MMSignXML lObj;
             if (MMSignXMLDic.TryGetValue(aHandle, out lObj))
-                lObj.XmlToSignInBase64 = aValue; ;
+                lObj.XmlToSignInBase64 = aValue;
         }
 
 
