@@ -140,13 +140,13 @@ namespace MiraRio
                 lXmlToSign.LoadXml(GetXmlToSign());
 
                 // To call the sign method, get the X509 certificate from the Store.
-                System.Security.Cryptography.X509Certificates.X509Store lStore = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
-                lStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+                X509Store lStore = new X509Store("My", StoreLocation.CurrentUser);
+                lStore.Open(OpenFlags.ReadWrite);
                 try
                 {
                     // Null means no matching certificate in the store; the finally block still
                     // closes the store on this early return.
-                    System.Security.Cryptography.X509Certificates.X509Certificate2 lCertificadoDigital = ClassMMXMLUtil.SerialNumberToCertificate(lStore, CertificateNumber);
+                    X509Certificate2 lCertificadoDigital = ClassMMXMLUtil.SerialNumberToCertificate(lStore, CertificateNumber);
                     if (lCertificadoDigital == null)
                     {
                         SignXmlMessage = "Certificado (" + CertificateNumber + ") não encontrado.";
@@ -169,7 +169,7 @@ namespace MiraRio
                     {
                         // Only a declaration that is the first child is removed, which is where
                         // XML allows one.
-                        if (lXmlToSign.FirstChild is System.Xml.XmlDeclaration)
+                        if (lXmlToSign.FirstChild is XmlDeclaration)
                         {
                             lXmlToSign.RemoveChild(lXmlToSign.FirstChild);
                         }
@@ -224,11 +224,11 @@ namespace MiraRio
                 lXmlToSign.LoadXml(GetXmlToSign());
 
                 // To call the sign method, get the X509 certificate from the Store.
-                System.Security.Cryptography.X509Certificates.X509Store lStore = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
-                lStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+                X509Store lStore = new X509Store("My", StoreLocation.CurrentUser);
+                lStore.Open(OpenFlags.ReadWrite);
                 try
                 {
-                    System.Security.Cryptography.X509Certificates.X509Certificate2 lCertificadoDigital = ClassMMXMLUtil.SerialNumberToCertificate(lStore, CertificateNumber);
+                    X509Certificate2 lCertificadoDigital = ClassMMXMLUtil.SerialNumberToCertificate(lStore, CertificateNumber);
                     if (lCertificadoDigital == null)
                     {
                         SignXmlMessage = "Certificado (" + CertificateNumber + ") não encontrado.";
@@ -264,11 +264,11 @@ namespace MiraRio
                 SignDataMessage = "";
                 SignDataSigned = "";
 
-                System.Security.Cryptography.X509Certificates.X509Store lStore = new System.Security.Cryptography.X509Certificates.X509Store("My", System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
-                lStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+                X509Store lStore = new X509Store("My", StoreLocation.CurrentUser);
+                lStore.Open(OpenFlags.ReadWrite);
                 try
                 {
-                    System.Security.Cryptography.X509Certificates.X509Certificate2 lCertificadoDigital = ClassMMXMLUtil.SerialNumberToCertificate(lStore, CertificateNumber);
+                    X509Certificate2 lCertificadoDigital = ClassMMXMLUtil.SerialNumberToCertificate(lStore, CertificateNumber);
                     if (lCertificadoDigital == null)
                     {
                         SignDataMessage = "Certificado (" + CertificateNumber + ") não encontrado.";
