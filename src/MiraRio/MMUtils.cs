@@ -221,20 +221,20 @@ namespace MiraRio
         /// </summary>
         public string CertificateNumber()
         {
-            X509Certificate2 aCert = null;
+            X509Certificate2 lCert = null;
 
             if (fHttpClientHandler.ClientCertificates.Count > 0)
             {
-                aCert = (X509Certificate2)fHttpClientHandler.ClientCertificates[0];
+                lCert = (X509Certificate2)fHttpClientHandler.ClientCertificates[0];
             }
 
-            if (aCert == null)
+            if (lCert == null)
             {
                 return "";
             }
             else
             {
-                return aCert.SerialNumber;
+                return lCert.SerialNumber;
             }
 
         }
@@ -244,20 +244,20 @@ namespace MiraRio
         /// </summary>
         public string CertificateSubjectName()
         {
-            X509Certificate2 aCert = null;
+            X509Certificate2 lCert = null;
 
             if (fHttpClientHandler.ClientCertificates.Count > 0)
             {
-                aCert = (X509Certificate2)fHttpClientHandler.ClientCertificates[0];
+                lCert = (X509Certificate2)fHttpClientHandler.ClientCertificates[0];
             }
 
-            if (aCert == null)
+            if (lCert == null)
             {
                 return "";
             }
             else
             {
-               return  aCert.SubjectName.Name;
+               return  lCert.SubjectName.Name;
             }
 
         }
