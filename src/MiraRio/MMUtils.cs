@@ -36,8 +36,7 @@ namespace MiraRio
         {
             Encoding srcE = Encoding.GetEncoding("ISO-8859-1");  
             byte[] encodedBytes = srcE.GetBytes(aText);
-            string resultString = srcE.GetString(encodedBytes);
-            return resultString;
+            return srcE.GetString(encodedBytes);
         }
 
         public static void	MiraRioEncode8Bit([MarshalAs(UnmanagedType.BStr)] string aText, [MarshalAs(UnmanagedType.BStr)]out string r)
