@@ -50,7 +50,7 @@ public class StubServer : IDisposable
 }
 
 /// <summary>
-/// HTTP jobs through the host's handle API against the stand-in server, which echoes the request.
+/// HTTP requests through the host's handle API against the stand-in server, which echoes the request.
 /// </summary>
 public class HttpClientTests : IClassFixture<StubServer>
 {

@@ -5,8 +5,8 @@ using MiraRio;
 using Xunit;
 
 /// <summary>
-/// Signing jobs through the host's handle API and ClassMMXMLUtil, with the test certificate that
-/// stubs/add-test-certificate.sh puts into the "My" store.
+/// XML signing and checking through the host's handle API and ClassMMXMLUtil, with the test
+/// certificate that stubs/add-test-certificate.sh puts into the "My" store.
 /// </summary>
 public class SignXmlTests
 {
